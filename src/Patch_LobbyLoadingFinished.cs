@@ -1,5 +1,6 @@
 using HarmonyLib;
 using Photon.Pun;
+using IxsaVel;
 using IxsaVel.Helpers;
 using System;
 using System.Linq;

@@ -300,7 +300,7 @@ namespace IxsaVel.Networking
                     ?.SetValue(spawner, new System.Collections.Generic.Dictionary<int, float>());
             }
 
-            // 13. Wipe per-player SkinIndex and SP_Skin_* custom properties
+            // 13. Wipe per-player SkinIndex and SP_Skin* custom properties
             if (PhotonNetwork.CurrentRoom != null)
             {
                 foreach (var p in PhotonNetwork.PlayerList)
@@ -310,7 +310,7 @@ namespace IxsaVel.Networking
                         tableToSet["SkinIndex"] = null;
                     foreach (System.Collections.DictionaryEntry entry in p.CustomProperties)
                     {
-                        if (entry.Key is string key && key.StartsWith("SP_Skin_"))
+                        if (entry.Key is string key && key.StartsWith("SP_Skin"))
                             tableToSet[key] = null;
                     }
                     if (tableToSet.Count > 0)

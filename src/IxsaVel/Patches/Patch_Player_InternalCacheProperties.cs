@@ -6,10 +6,10 @@ using ExitGames.Client.Photon;
 namespace IxsaVel.Patches
 {
 
-    [HarmonyPatch(typeof(Player), "InternalCacheProperties")]
+    [HarmonyPatch(typeof(Photon.Realtime.Player), "InternalCacheProperties")]
     public static class Patch_Player_InternalCacheProperties
     {
-        static void Prefix(Player __instance, Hashtable properties)
+        static void Prefix(Photon.Realtime.Player __instance, Hashtable properties)
         {
             if (Photon.Pun.PhotonNetwork.IsMasterClient)
                 return; 

@@ -10,7 +10,7 @@ namespace IxsaVel.Revive
     public static class SkeletonTracker
     {
         // actorNumber -> skeleton GameObject.
-        private static readonly Dictionary<int, GameObject> _skeletonByActor
+        private static Dictionary<int, GameObject> _skeletonByActor
             = new Dictionary<int, GameObject>(16);
 
         // --------------------------------------------------
