@@ -105,7 +105,7 @@ namespace IxsaVel.Tests
             foreach (int actor in new[] { 2, 4 })
             {
                 Assert.False(Char(actor).data.dead || Char(actor).data.passedOut);
-                Assert.InRange(Vector3.Distance(Char(actor).Center, new Vector3(10, 6, 10)), 0.9f, 1.1f);
+                Assert.InRange((Char(actor).Center - new Vector3(10, 6, 10)).magnitude, 0.9f, 1.1f);
             }
             Assert.Equal(Vector3.zero, Char(1).Center);
         }

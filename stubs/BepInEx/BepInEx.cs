@@ -65,18 +65,16 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string _sourceName;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
 
-        private void Log(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level}:{_sourceName}] {data}");
 
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogDebug(object data) => Log("Debug", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
     }

@@ -51,22 +51,19 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; internal set; }
         public string NickName { get; set; }
-        public bool IsLocal { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         public bool IsMasterClient => PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.MasterClientId == ActorNumber;
 
-        internal Player(int actorNumber, string nickName, bool isLocal)
+        internal Player(int actorNumber, string nickName)
         {
             ActorNumber = actorNumber;
             NickName = nickName;
-            IsLocal = isLocal;
         }
 
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, WebFlags webFlags = null)
         {
             InternalCacheProperties(propertiesToSet);
-            PhotonNetwork.Callbacks(cb => cb.OnPlayerPropertiesUpdate(this, propertiesToSet));
             return true;
         }
 
@@ -81,15 +78,11 @@ namespace Photon.Realtime
 
     public class Room
     {
-        public string Name { get; }
         public int MasterClientId { get; internal set; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public int PlayerCount => Players.Count;
-
-        internal Room(string name, int masterClientId)
+        internal Room(int masterClientId)
         {
-            Name = name;
             MasterClientId = masterClientId;
         }
 
@@ -119,12 +112,6 @@ namespace Photon.Pun
     {
     }
 
-    public struct PhotonMessageInfo
-    {
-        public Player Sender;
-        public PhotonView photonView;
-    }
-
     public class PhotonView : MonoBehaviour
     {
         public int ViewID { get; set; }
@@ -147,11 +134,6 @@ namespace Photon.Pun
             if (toMe) Invoke(methodName, parameters);
         }
 
-        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
-        {
-            if (targetPlayer != null && targetPlayer.IsLocal) Invoke(methodName, parameters);
-        }
-
         /// <summary>Runs the [PunRPC] methods of that name on this view's GameObject, as the receiving client would.</summary>
         private void Invoke(string methodName, object[] parameters)
         {
@@ -162,11 +144,8 @@ namespace Photon.Pun
                     foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (m.Name != methodName || !m.IsDefined(typeof(PunRPC))) continue;
-                        var ps = m.GetParameters();
                         object[] args = parameters ?? Array.Empty<object>();
-                        if (ps.Length == args.Length + 1 && ps[ps.Length - 1].ParameterType == typeof(PhotonMessageInfo))
-                            args = args.Append(new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer, photonView = this }).ToArray();
-                        if (ps.Length != args.Length) continue;
+                        if (m.GetParameters().Length != args.Length) continue;
                         try
                         {
                             m.Invoke(mb, args);
@@ -192,15 +171,13 @@ namespace Photon.Pun
         public virtual void OnLeftRoom() { }
         public virtual void OnDisconnected(DisconnectCause cause) { }
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
-        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
         public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
-        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
     }
 
     public static class PhotonNetwork
     {
-        public static Player LocalPlayer { get; private set; } = new Player(-1, "", true);
+        public static Player LocalPlayer { get; private set; } = new Player(-1, "");
 
         public static Room CurrentRoom { get; private set; }
 
@@ -212,14 +189,6 @@ namespace Photon.Pun
 
         public static Player[] PlayerList => CurrentRoom == null ? Array.Empty<Player>() : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
 
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
-
-        public static string NickName
-        {
-            get => LocalPlayer.NickName;
-            set => LocalPlayer.NickName = value;
-        }
-
         /// <summary>The callbacks run while the room is still current, so that they can clean up its properties.</summary>
         public static void LeaveRoom()
         {
@@ -228,17 +197,10 @@ namespace Photon.Pun
             CurrentRoom = null;
         }
 
-        public static void Disconnect()
-        {
-            Callbacks(cb => cb.OnDisconnected(DisconnectCause.DisconnectByClientLogic));
-            CurrentRoom = null;
-        }
-
         public static bool SetMasterClient(Player masterClientPlayer)
         {
             if (!InRoom || masterClientPlayer == null) return false;
             CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
-            Callbacks(cb => cb.OnMasterClientSwitched(masterClientPlayer));
             return true;
         }
 
@@ -247,7 +209,7 @@ namespace Photon.Pun
         /// <summary>The local player joins as this actor, creating the room (and so being its master) when there is none.</summary>
         public static void HostJoin(int actorNumber, string nickName)
         {
-            CurrentRoom ??= new Room("IxsaVel", actorNumber);
+            CurrentRoom ??= new Room(actorNumber);
             LocalPlayer.ActorNumber = actorNumber;
             LocalPlayer.NickName = nickName;
             CurrentRoom.Players[actorNumber] = LocalPlayer;
@@ -257,7 +219,7 @@ namespace Photon.Pun
         /// <summary>A remote player joins; a modded one carries SP_Modded.</summary>
         public static Player HostAddPlayer(int actorNumber, string nickName, bool modded)
         {
-            var player = new Player(actorNumber, nickName, false);
+            var player = new Player(actorNumber, nickName);
             if (modded) player.CustomProperties["SP_Modded"] = true;
             CurrentRoom.Players[actorNumber] = player;
             Callbacks(cb => cb.OnPlayerEnteredRoom(player));
@@ -274,13 +236,12 @@ namespace Photon.Pun
                 return;
             }
             target.InternalCacheProperties(properties);
-            Callbacks(cb => cb.OnPlayerPropertiesUpdate(target, properties));
         }
 
         public static void HostReset()
         {
             CurrentRoom = null;
-            LocalPlayer = new Player(-1, "", true);
+            LocalPlayer = new Player(-1, "");
         }
 
         internal static void Callbacks(Action<MonoBehaviourPunCallbacks> call)

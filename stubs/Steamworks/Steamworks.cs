@@ -1,4 +1,4 @@
-// Stand-in for Steamworks (not the real one): the app id, the local user and the lobby, set by the host.
+// Stand-in for Steamworks (not the real one): the app id, and the lobby with its owner, set by the host.
 namespace Steamworks
 {
     public struct AppId_t
@@ -27,13 +27,6 @@ namespace Steamworks
     {
         /// <summary>Valve's public test app id.</summary>
         public static AppId_t GetAppID() => new AppId_t(480);
-    }
-
-    public static class SteamUser
-    {
-        internal static CSteamID localUser = new CSteamID(76561190000000001);
-
-        public static CSteamID GetSteamID() => localUser;
     }
 
     public static class SteamMatchmaking

@@ -50,7 +50,6 @@ namespace UnityEngine
         public GUIStyle box = new GUIStyle();
         public GUIStyle toggle = new GUIStyle();
         public GUIStyle window = new GUIStyle();
-        public GUIStyle textField = new GUIStyle();
     }
 
     public class GUIContent

@@ -20,8 +20,6 @@ namespace UnityEngine
             Engine.Register(this);
         }
 
-        public int GetInstanceID() => _id;
-
         public override string ToString() => name;
 
         public static bool operator ==(Object a, Object b)
@@ -55,13 +53,9 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return Engine.live.OfType<T>()
-                .Where(o => !(o is Component c) || c.gameObject.activeInHierarchy)
-                .ToArray();
+            return Engine.live.OfType<T>().ToArray();
         }
     }
 
@@ -69,10 +63,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool dontDestroyOnLoad;
-
-        public bool activeSelf { get; private set; } = true;
-
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public Transform transform => (Transform)components[0];
 
@@ -85,8 +75,6 @@ namespace UnityEngine
             foreach (Type t in components)
                 AddComponent(t);
         }
-
-        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -115,10 +103,7 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
             if (component is MonoBehaviour mb)
-            {
                 Engine.Call(mb, "Awake");
-                if (activeInHierarchy && mb.enabled) Engine.Call(mb, "OnEnable");
-            }
             return component;
         }
 
@@ -135,7 +120,6 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
             T own = GetComponent<T>();
             if (own != null) return own;
             foreach (Transform child in transform.children)
@@ -182,11 +166,6 @@ namespace UnityEngine
             Engine.Advance(co);
             return co;
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var co in Engine.coroutines.Where(c => c.owner == this)) co.done = true;
-        }
     }
 
     public class Transform : Component
@@ -208,10 +187,6 @@ namespace UnityEngine
         public Vector3 right => Vector3.right;
 
         public Vector3 forward => Vector3.forward;
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -248,7 +223,7 @@ namespace UnityEngine
 
         internal static void Register(Object o) => live.Add(o);
 
-        /// <summary>Runs one frame: Start, FixedUpdate, Update, coroutines, LateUpdate, OnGUI, then pending destroys.</summary>
+        /// <summary>Runs one frame: Start, FixedUpdate, Update, coroutines, OnGUI, then pending destroys.</summary>
         public static void Step()
         {
             Time.frameCount++;
@@ -265,7 +240,6 @@ namespace UnityEngine
             foreach (var mb in Active()) Call(mb, "Update");
             foreach (var co in coroutines.ToList()) Advance(co);
             coroutines.RemoveAll(c => c.done);
-            foreach (var mb in Active()) Call(mb, "LateUpdate");
 
             GUI.BeginFrame();
             foreach (var mb in Active()) Call(mb, "OnGUI");
@@ -298,7 +272,7 @@ namespace UnityEngine
 
         private static List<MonoBehaviour> Active()
         {
-            return live.OfType<MonoBehaviour>().Where(mb => mb.enabled && mb.gameObject.activeInHierarchy).ToList();
+            return live.OfType<MonoBehaviour>().Where(mb => mb.enabled).ToList();
         }
 
         internal static void Advance(Coroutine co)

@@ -14,13 +14,6 @@ namespace UnityEngine
 
         public static Vector2 zero => new Vector2(0f, 0f);
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public override bool Equals(object o) => o is Vector2 v && v == this;
-        public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -30,20 +23,13 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
-
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -68,11 +54,8 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f);
         public static Color red => new Color(1f, 0f, 0f);
         public static Color green => new Color(0f, 1f, 0f);
-        public static Color blue => new Color(0f, 0f, 1f);
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public static Color grey => gray;
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -98,8 +81,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float Infinity = float.PositiveInfinity;
-
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
@@ -109,11 +90,6 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-6f * Math.Max(1f, Math.Max(Math.Abs(a), Math.Abs(b)));
     }
 
     public static class ColorUtility
@@ -145,9 +121,7 @@ namespace UnityEngine
         private static readonly System.Random _random = new System.Random(1);
 
         public static float Range(float min, float max) => min + (float)_random.NextDouble() * (max - min);
-        public static int Range(int min, int max) => _random.Next(min, max);
         public static Vector3 onUnitSphere => new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)).normalized;
-        public static Vector3 insideUnitSphere => onUnitSphere * Range(0f, 1f);
     }
 
     public static class Time
@@ -181,35 +155,29 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _nextDown = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _nextUp = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => _held.Contains(key) || _down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
 
         public static void Press(KeyCode key) => _nextDown.Add(key);
         public static void Hold(KeyCode key) { _held.Add(key); _nextDown.Add(key); }
-        public static void Release(KeyCode key) { _held.Remove(key); _nextUp.Add(key); }
+        public static void Release(KeyCode key) => _held.Remove(key);
 
         internal static void BeginFrame()
         {
             _down.UnionWith(_nextDown);
-            _up.UnionWith(_nextUp);
             _nextDown.Clear();
-            _nextUp.Clear();
         }
 
         internal static void EndFrame()
         {
             _down.Clear();
-            _up.Clear();
         }
 
         internal static void Reset()
         {
-            foreach (var set in new[] { _held, _down, _up, _nextDown, _nextUp }) set.Clear();
+            foreach (var set in new[] { _held, _down, _nextDown }) set.Clear();
         }
     }
 
