@@ -188,8 +188,11 @@ namespace IxsaVel.Example
                     SteamMatchmaking.HostEnterLobby(ulong.Parse(a[1]), ulong.Parse(a[2]));
                     break;
                 case "webhook":
-                    _webhook ??= new Stubs.WebhookServer();
-                    _webhook.Received += body => _out.WriteLine("webhook " + body);
+                    if (_webhook == null)
+                    {
+                        _webhook = new Stubs.WebhookServer();
+                        _webhook.Received += body => _out.WriteLine("webhook " + body);
+                    }
                     Plugin.FinishWebhook.Value = _webhook.Url;
                     break;
                 case "key":
