@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using IxsaVel.Networking;
 using IxsaVel.Revive;
 using UnityEngine;
 using Xunit;
@@ -59,13 +60,18 @@ namespace IxsaVel.Tests
         }
 
         [Fact]
-        public void HostRuntimeGivesEachGroupStartTokensAndForgetsThemOnLeaving()
+        public void HostRuntimeGivesEachGroupStartTokensAlsoWhenCreatedAgainAndForgetsThemOnLeaving()
         {
             Plugin.StartTokens.Value = 2;
             Room();
             Run("prop room SP_Groups Alpha|E63333FF|0", "frames 1");
             Assert.Equal(2, RoomProp("reviveTokens_Alpha"));
             Assert.Equal(2, RoomProp("reviveTokens_Spectators"));
+            NetworkGroupSync.RequestDeleteGroup("Alpha");
+            Run("frames 1");
+            Assert.Null(RoomProp("reviveTokens_Alpha"));
+            Run("prop room SP_Groups Alpha|E63333FF|0", "frames 1");
+            Assert.Equal(2, RoomProp("reviveTokens_Alpha"));
             ReviveHostRuntime runtime = ReviveHostRuntime.Instance;
             Run("leave");
             var cache = typeof(ReviveHostRuntime).GetField("_groupCache", BindingFlags.NonPublic | BindingFlags.Instance);

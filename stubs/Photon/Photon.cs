@@ -89,7 +89,7 @@ namespace Photon.Realtime
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, WebFlags webFlags = null)
         {
             CustomProperties.Merge(propertiesToSet);
-            PhotonNetwork.Callbacks(cb => cb.OnRoomPropertiesUpdate(propertiesToSet));
+            PhotonNetwork.Queued.Add(propertiesToSet);
             return true;
         }
 
@@ -187,6 +187,9 @@ namespace Photon.Pun
 
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
 
+        /// <summary>Room-property changes not yet dispatched; delivered at the next frame, as PUN's event loop does.</summary>
+        internal static readonly List<Hashtable> Queued = new List<Hashtable>();
+
         public static Player[] PlayerList => CurrentRoom == null ? Array.Empty<Player>() : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
 
         /// <summary>The callbacks run while the room is still current, so that they can clean up its properties.</summary>
@@ -195,6 +198,7 @@ namespace Photon.Pun
             if (!InRoom) return;
             Callbacks(cb => cb.OnLeftRoom());
             CurrentRoom = null;
+            Queued.Clear();
         }
 
         public static bool SetMasterClient(Player masterClientPlayer)
@@ -241,7 +245,17 @@ namespace Photon.Pun
         public static void HostReset()
         {
             CurrentRoom = null;
+            Queued.Clear();
             LocalPlayer = new Player(-1, "");
+        }
+
+        /// <summary>Called by the engine's frame before Update: hands the queued changes to the callbacks.</summary>
+        internal static void DispatchQueued()
+        {
+            Hashtable[] changes = Queued.ToArray();
+            Queued.Clear();
+            foreach (Hashtable change in changes)
+                Callbacks(cb => cb.OnRoomPropertiesUpdate(change));
         }
 
         internal static void Callbacks(Action<MonoBehaviourPunCallbacks> call)

@@ -223,7 +223,7 @@ namespace UnityEngine
 
         internal static void Register(Object o) => live.Add(o);
 
-        /// <summary>Runs one frame: Start, FixedUpdate, Update, coroutines, OnGUI, then pending destroys.</summary>
+        /// <summary>Runs one frame: Start, FixedUpdate, Photon's queued room events, Update, coroutines, OnGUI, then pending destroys.</summary>
         public static void Step()
         {
             Time.frameCount++;
@@ -237,6 +237,7 @@ namespace UnityEngine
                 Call(mb, "Start");
             }
             foreach (var mb in Active()) Call(mb, "FixedUpdate");
+            Photon.Pun.PhotonNetwork.DispatchQueued();
             foreach (var mb in Active()) Call(mb, "Update");
             foreach (var co in coroutines.ToList()) Advance(co);
             coroutines.RemoveAll(c => c.done);

@@ -25,6 +25,7 @@ namespace IxsaVel.Revive
             if (!PhotonNetwork.IsMasterClient)
                 return;
 
+            _groupCache.RemoveWhere(group => !GroupManager.Groups.ContainsKey(group));
             foreach (string group in GroupManager.Groups.Keys)
             {
                 if (_groupCache.Add(group))
