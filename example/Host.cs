@@ -23,6 +23,7 @@ namespace IxsaVel.Example
     /// usechest · playerdata A · prop A|room KEY VALUE · lobby ID OWNER · webhook (a local listener becomes
     /// FinishWebhook; each post prints as "webhook BODY") · key K · hold K · release K · click TEXT [N] ·
     /// type TEXT · frames N · sleep MS · show · props · status. '#' starts a comment; TEXT may be quoted.
+    /// A player added before any join creates the room and is its master.
     /// </summary>
     public class Host
     {

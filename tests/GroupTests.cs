@@ -1,8 +1,10 @@
 using System.Linq;
 using IxsaVel.Groups;
 using IxsaVel.Networking;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace IxsaVel.Tests
 {
@@ -36,7 +38,7 @@ namespace IxsaVel.Tests
         }
 
         [Fact]
-        public void CreateGroup_TypedNameAndSkin_BlankCreatesNothing()
+        public void CreateGroup_TypedNameAndSkin_BlankCreatesNothing_SeparatorsDropped()
         {
             Open();
             Run("type \"   \"", "click Create Group", "frames 1");
@@ -45,6 +47,8 @@ namespace IxsaVel.Tests
             Group g = GroupManager.Groups["Alpha"];
             Assert.Equal(2, g.SkinIndex);
             Assert.Contains("Alpha|33CC4CFF|2", (string)RoomProp("SP_Groups"));
+            Run("type \"A|B;C\"", "click Create Group", "frames 2");
+            Assert.Equal(new[] { "Spectators", "Alpha", "ABC" }, GroupManager.Groups.Keys);
         }
 
         [Fact]
@@ -100,6 +104,8 @@ namespace IxsaVel.Tests
             Assert.True(Plugin.UseGroupLeaderboard.Value);
             Run("prop room SP_GroupLeaderboard 0");
             Assert.False(Plugin.UseGroupLeaderboard.Value);
+            PhotonNetwork.HostReceiveProperties(null, new Hashtable { ["SP_GroupLeaderboard"] = null });
+            Assert.DoesNotContain("[Error", LogText.ToString());
         }
 
         [Fact]

@@ -96,6 +96,15 @@ namespace IxsaVel.Tests
         }
 
         [Fact]
+        public void HostTools_NullCachedEntryIsNotReady()
+        {
+            HostTools(null);
+            PlayerHandler.GetAllPlayerCharacters().Add(null);
+            Run("frames 150", "click Player: Host (1)", "frames 1", "click Unknown", "frames 1");
+            Assert.True(Drawn("label", "Player not ready."));
+        }
+
+        [Fact]
         public void ChestMassReviveBlocked_ReviveAllPlayersAtChest()
         {
             HostTools(null);

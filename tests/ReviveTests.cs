@@ -79,6 +79,15 @@ namespace IxsaVel.Tests
         }
 
         [Fact]
+        public void PlayerWhoBecomesMasterRunsTheHostRuntime()
+        {
+            Run("player 2 Boss", "join 1 Me", "prop room SP_Groups Alpha|E63333FF|0", "frames 1");
+            Assert.Null(RoomProp("reviveTokens_Alpha"));
+            Run("master 1", "frames 1");
+            Assert.Equal(1, RoomProp("reviveTokens_Alpha"));
+        }
+
+        [Fact]
         public void DeathRegistersTheSkeletonAndHostToolsReviveDestroysIt()
         {
             DeadMate();

@@ -173,6 +173,7 @@ namespace Photon.Pun
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
         public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
+        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
     }
 
     public static class PhotonNetwork
@@ -205,6 +206,7 @@ namespace Photon.Pun
         {
             if (!InRoom || masterClientPlayer == null) return false;
             CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
+            Callbacks(cb => cb.OnMasterClientSwitched(masterClientPlayer));
             return true;
         }
 
@@ -220,9 +222,10 @@ namespace Photon.Pun
             Callbacks(cb => cb.OnJoinedRoom());
         }
 
-        /// <summary>A remote player joins; a modded one carries SP_Modded.</summary>
+        /// <summary>A remote player joins, creating the room (as its master) when there is none; a modded one carries SP_Modded.</summary>
         public static Player HostAddPlayer(int actorNumber, string nickName, bool modded)
         {
+            CurrentRoom ??= new Room(actorNumber);
             var player = new Player(actorNumber, nickName);
             if (modded) player.CustomProperties["SP_Modded"] = true;
             CurrentRoom.Players[actorNumber] = player;

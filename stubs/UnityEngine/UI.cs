@@ -49,6 +49,7 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform viewport { get; set; }
+        public RectTransform content { get; set; }
     }
 }
 

@@ -45,6 +45,8 @@ namespace IxsaVel.Networking
             if (!PhotonNetwork.IsMasterClient) return;
 
             Color color = new Color(r, g, b);
+            // The name goes into SP_Groups, so it must not hold that format's separators.
+            name = name.Replace("|", "").Replace(";", "");
             GroupManager.CreateGroup(name, color, skinIndex);
             BroadcastGroups();
         }
@@ -172,7 +174,8 @@ namespace IxsaVel.Networking
                 DeserializeGroups(data);
             }
 
-            if (props.ContainsKey(GROUP_LEADERBOARD_KEY))
+            // A removed key (the master's wipe on leaving) arrives as null and changes nothing.
+            if (props[GROUP_LEADERBOARD_KEY] != null)
             {
                 bool enabled = (int)props[GROUP_LEADERBOARD_KEY] == 1;
                 Plugin.UseGroupLeaderboard.Value = enabled;

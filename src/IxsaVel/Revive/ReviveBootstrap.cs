@@ -63,7 +63,8 @@ namespace IxsaVel.Revive
             if (PhotonNetwork.IsMasterClient &&
                 ReviveHostRuntime.Instance == null)
             {
-                // Created only by the client that is master when it joins the room.
+                // Created by the client that is master when it joins the room, or when it
+                // becomes master later (OnMasterClientSwitched).
                 GameObject runtimeGO =
                     new GameObject("IxsaVel_ReviveHostRuntime");
 
@@ -71,6 +72,11 @@ namespace IxsaVel.Revive
 
                 DontDestroyOnLoad(runtimeGO);
             }
+        }
+
+        public override void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient)
+        {
+            OnJoinedRoom();
         }
 
         public override void OnLeftRoom()

@@ -241,8 +241,9 @@ namespace IxsaVel.UI
         {
             int currentCount = GroupManager.Groups.Count;
 
-            // Only rebuild if group count changed or cache empty
-            if (!groupCacheInitialized || currentCount != lastGroupCount)
+            // Only rebuild if group count changed, a cached name is gone, or cache empty
+            if (!groupCacheInitialized || currentCount != lastGroupCount
+                || !Array.TrueForAll(cachedGroupNames, GroupManager.Groups.ContainsKey))
             {
                 var keys = GroupManager.Groups.Keys;
                 cachedGroupNames = new string[keys.Count];
@@ -560,13 +561,15 @@ namespace IxsaVel.UI
             if (selectedHostPlayerIndex < 0 || selectedHostPlayerIndex >= characters.Count)
                 selectedHostPlayerIndex = 0;
 
-            // The owner actor is taken from the cached character. A live character for that actor
-            // is preferred, with the cached entry, which may be dead, as the fallback.
-            int ownerActor = characters[selectedHostPlayerIndex].photonView.OwnerActorNr;
+            // The owner actor is taken from the cached character (-1 for a null entry, shown as not
+            // ready below). A live character for that actor is preferred, with the cached entry,
+            // which may be dead, as the fallback.
+            Character cached = characters[selectedHostPlayerIndex];
+            int ownerActor = cached != null && cached.photonView != null ? cached.photonView.OwnerActorNr : -1;
 
             Character realChar = GetRealCharacter(ownerActor);
             if (realChar == null)
-                realChar = characters[selectedHostPlayerIndex];
+                realChar = cached;
 
             if (realChar == null || realChar.photonView == null || realChar.photonView.Owner == null)
             {
@@ -756,7 +759,7 @@ namespace IxsaVel.UI
                 foreach (var ch in PlayerHandler.GetAllPlayerCharacters())
                 {
                     if (ch == null) continue;
-                    if (ch.data.dead) continue;
+                    if (ch.data == null || ch.data.dead) continue;
 
                     string g = GroupManager.GetGroupOfPlayer(ch.photonView.OwnerActorNr);
                     if (g != targetGroup) continue;
@@ -773,13 +776,13 @@ namespace IxsaVel.UI
                 {
                     // Fallback: Caller
                     reviveOffset = caller.Center + Vector3.up * 1f;
-                    if (caller.data.dead)
+                    if (caller.data == null || caller.data.dead)
                     {
                         // Fallback: First alive player
                         Character a = null;
                         foreach (Character ch in PlayerHandler.GetAllPlayerCharacters())
                         {
-                            if (ch != null && !ch.data.dead)
+                            if (ch != null && ch.data != null && !ch.data.dead)
                             {
                                 a = ch;
                                 break;

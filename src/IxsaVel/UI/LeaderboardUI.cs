@@ -416,13 +416,14 @@ namespace IxsaVel.UI
             // ===== Content Object =====
             GameObject contentObj = new GameObject("TMP_Content", typeof(RectTransform));
             tmpContent = contentObj.GetComponent<RectTransform>();
-            tmpContent.SetParent(tmpPanel, false);
+            tmpContent.SetParent(tmpViewport, false);
             tmpContent.anchorMin = new Vector2(0f, 1f);
             tmpContent.anchorMax = new Vector2(0f, 1f);
             tmpContent.pivot = new Vector2(0f, 1f);
             tmpContent.sizeDelta = new Vector2(500f, 0f);
-            // Rows start 36 px below the panel top. The title takes the top 40 px.
-            tmpContent.anchoredPosition = new Vector2(0f, -36f);
+            // Rows start at the viewport's top, under the 40 px title.
+            tmpContent.anchoredPosition = Vector2.zero;
+            tmpScrollRect.content = tmpContent;
 
             // Applies the new layout now rather than at the canvas's next update.
             Canvas.ForceUpdateCanvases();
@@ -508,6 +509,7 @@ namespace IxsaVel.UI
             rt.anchoredPosition = new Vector2(indent, nextY);
 
             nextY -= lineHeight;
+            tmpContent.sizeDelta = new Vector2(500f, -nextY);
             tmpEntries.Add(tmp);
         }
 
