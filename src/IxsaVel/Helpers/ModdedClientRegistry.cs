@@ -16,9 +16,7 @@ namespace IxsaVel.Helpers
 
             if (player.CustomProperties.TryGetValue("SP_Modded", out object val))
             {
-                int raw = val is bool b ? (b ? 1 : 0) : 0;
-                bool canRead = (raw & 1) != 0;
-                return canRead;
+                return val is bool modded && modded;
             }
             return false;
         }
