@@ -23,8 +23,7 @@ public static class Patch_LobbyLoadingFinished
         Type loadingType = typeof(LoadingScreen);
         Type[] nestedTypes = loadingType.GetNestedTypes(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         Type result = null;
-        Type[] array = nestedTypes;
-        foreach (Type t in array)
+        foreach (Type t in nestedTypes)
         {
             // The first nested type whose name contains LoadingRoutine is taken as the coroutine's
             // state machine; a second match would be ignored.
@@ -43,7 +42,7 @@ public static class Patch_LobbyLoadingFinished
 
         // MoveNext is a non-public instance method on the state machine, so both binding flags are
         // needed.
-        return (result.GetMethod("MoveNext", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic));
+        return result.GetMethod("MoveNext", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
     }
 
     /// <summary>
