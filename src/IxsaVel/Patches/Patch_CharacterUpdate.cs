@@ -23,10 +23,6 @@ namespace IxsaVel.Patches
 
             float currentY = __instance.Center.y;
             Leaderboard.UpdatePlayer(__instance, currentY);
-
-            var mph = Singleton<MountainProgressHandler>.Instance;
-            if (mph == null)
-                return;
         }
     }
 }
