@@ -32,11 +32,11 @@ namespace IxsaVel.UI
 
         private GUIStyle richToggle;
         private Vector2 scrollGroups;
-        private Vector2 scrollPlayers;
         /// <summary>
         /// The Groups player list, Host Tools and the Players tab share scrollPlayers, so they
         /// share one scroll position.
         /// </summary>
+        private Vector2 scrollPlayers;
         private Vector2 giveItemScroll;
         private int newGroupSkinIndex = 0;
         private bool dropdownOpen = false;
@@ -654,17 +654,17 @@ namespace IxsaVel.UI
 
             // Ensure the dropdown always has up-to-date group names
             EnsureGroupCache();
-            var names2 = cachedGroupNames;
+            var groupNames = cachedGroupNames;
 
             // Validate selection
-            if (selectedHostGroupIndex < 0 || selectedHostGroupIndex >= names2.Length)
+            if (selectedHostGroupIndex < 0 || selectedHostGroupIndex >= groupNames.Length)
             {
                 selectedHostGroupIndex = 0;
                 hostGroupDropdownOpen = false;
             }
 
             // Handle no groups case
-            if (names2.Length == 0)
+            if (groupNames.Length == 0)
             {
                 GUILayout.Label("No groups created.", richLabel);
                 GUILayout.EndScrollView();
@@ -672,16 +672,16 @@ namespace IxsaVel.UI
             }
 
             // Dropdown button
-            if (GUILayout.Button("Group: " + names2[selectedHostGroupIndex], GUILayout.Height(25)))
+            if (GUILayout.Button("Group: " + groupNames[selectedHostGroupIndex], GUILayout.Height(25)))
                 hostGroupDropdownOpen = !hostGroupDropdownOpen;
 
             // Dropdown list
             if (hostGroupDropdownOpen)
             {
                 GUILayout.BeginVertical("box");
-                for (int i = 0; i < names2.Length; i++)
+                for (int i = 0; i < groupNames.Length; i++)
                 {
-                    if (GUILayout.Button(names2[i]))
+                    if (GUILayout.Button(groupNames[i]))
                     {
                         selectedHostGroupIndex = i;
                         hostGroupDropdownOpen = false;
@@ -696,10 +696,10 @@ namespace IxsaVel.UI
             GUILayout.BeginHorizontal();
 
             if (GUILayout.Button("Give Token", GUILayout.Height(30)))
-                ReviveTokenManager.AddToken(names2[selectedHostGroupIndex], 1);
+                ReviveTokenManager.AddToken(groupNames[selectedHostGroupIndex], 1);
 
             if (GUILayout.Button("Remove Token", GUILayout.Height(30)))
-                ReviveTokenManager.RemoveToken(names2[selectedHostGroupIndex], 1);
+                ReviveTokenManager.RemoveToken(groupNames[selectedHostGroupIndex], 1);
 
             GUILayout.EndHorizontal();
 
@@ -744,11 +744,11 @@ namespace IxsaVel.UI
             if (target.data != null && !target.data.dead)
                 return;
 
-            Vector3 reviveOffset = Vector3.zero;
+            Vector3 revivePosition = Vector3.zero;
             int targetActor = target.photonView.OwnerActorNr;
             if (SkeletonTracker.TryGetSkeleton(targetActor, out GameObject skeleton))
             {
-                reviveOffset = SkeletonTracker.GetSkeletonPosition(skeleton) + Vector3.up * 1f;
+                revivePosition = SkeletonTracker.GetSkeletonPosition(skeleton) + Vector3.up * 1f;
             }
             else
             {
@@ -770,27 +770,27 @@ namespace IxsaVel.UI
 
                 if (groupMate != null)
                 {
-                    reviveOffset = groupMate.refs.movement.transform.position + Vector3.up * 1f;
+                    revivePosition = groupMate.refs.movement.transform.position + Vector3.up * 1f;
                 }
                 else
                 {
                     // Fallback: Caller
-                    reviveOffset = caller.Center + Vector3.up * 1f;
+                    revivePosition = caller.Center + Vector3.up * 1f;
                     if (caller.data == null || caller.data.dead)
                     {
                         // Fallback: First alive player
-                        Character a = null;
+                        Character firstAlive = null;
                         foreach (Character ch in PlayerHandler.GetAllPlayerCharacters())
                         {
                             if (ch != null && ch.data != null && !ch.data.dead)
                             {
-                                a = ch;
+                                firstAlive = ch;
                                 break;
                             }
                         }
-                        if (a != null)
+                        if (firstAlive != null)
                         {
-                            reviveOffset = a.refs.movement.transform.position + Vector3.up * 1f;
+                            revivePosition = firstAlive.refs.movement.transform.position + Vector3.up * 1f;
                         }
                     }
                 }
@@ -800,7 +800,7 @@ namespace IxsaVel.UI
             target.photonView.RPC(
                 "RPCA_ReviveAtPosition",
                 RpcTarget.All,
-                reviveOffset,
+                revivePosition,
                 true,
                 (int)MapHandler.CurrentSegmentNumber
             );
@@ -825,7 +825,7 @@ namespace IxsaVel.UI
 
             // Everyone is revived six units along the chest's up axis, using the chest's own
             // segment rather than MapHandler's.
-            Vector3 reviveOffset = chest.transform.position + chest.transform.up * 6f;
+            Vector3 revivePosition = chest.transform.position + chest.transform.up * 6f;
             int reviveSegment = (int)chest.SegmentNumber;
 
             Plugin.Log.LogInfo("[IxsaVel] Global Revive triggered.");
@@ -842,7 +842,7 @@ namespace IxsaVel.UI
                 // onUnitSphere has length 1, so each revived player lands within one unit of that
                 // point instead of all stacking on the same spot.
                 Vector3 randomDropOffset = UnityEngine.Random.onUnitSphere;
-                Vector3 dropPos = reviveOffset + randomDropOffset;
+                Vector3 dropPos = revivePosition + randomDropOffset;
 
                 player.photonView.RPC(
                     "RPCA_ReviveAtPosition",
@@ -915,13 +915,13 @@ namespace IxsaVel.UI
 
 
                 // Item icons — always shown
-                var photon = PlayerHandler.GetPlayer(actorNumber);
-                if (photon != null)
+                var player = PlayerHandler.GetPlayer(actorNumber);
+                if (player != null)
                 {
                     GUILayout.Space(5);
                     GUILayout.Label("Items:", richLabel);
 
-                    var flatSlots = GetPlayerItemsFlat(photon);
+                    var flatSlots = GetPlayerItemsFlat(player);
 
                     GUILayout.BeginHorizontal();
 
