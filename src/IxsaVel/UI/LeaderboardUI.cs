@@ -204,8 +204,8 @@ namespace IxsaVel.UI
                     }
                     else
                     {
-                        string nameWithDot = "<color=#" + color + ">" + p.Name + "</color>";
-                        text = $"{nameWithDot} — {p.Height:F1}m";
+                        string coloredName = "<color=#" + color + ">" + p.Name + "</color>";
+                        text = $"{coloredName} — {p.Height:F1}m";
 
                         if (p.LastFinishedBiome == currentBiomeIndex)
                             text += " <color=#00FF00><b>FINISHED</b></color>";
@@ -266,8 +266,8 @@ namespace IxsaVel.UI
                         }
                         else
                         {
-                            string nameWithDot = "<color=#" + pcolor + ">" + p.Name + "</color>";
-                            text = $"{nameWithDot} — {p.Height:F1}m";
+                            string coloredName = "<color=#" + pcolor + ">" + p.Name + "</color>";
+                            text = $"{coloredName} — {p.Height:F1}m";
 
                             if (p.LastFinishedBiome == currentBiomeIndex)
                                 text += " <color=#00FF00><b>FINISHED</b></color>";
@@ -525,19 +525,19 @@ namespace IxsaVel.UI
                 string color = ColorUtility.ToHtmlStringRGB(p.Color);
 
                 string text;
-                string nameWithDot;
+                string coloredName;
 
                 if (p.DNF)
                 {
-                    nameWithDot = "<color=#888888>" + p.Name + "</color>";
-                    text = $"{nameWithDot} — {p.Height:F1}m <color=#FF2222>DNF</color>";
+                    coloredName = "<color=#888888>" + p.Name + "</color>";
+                    text = $"{coloredName} — {p.Height:F1}m <color=#FF2222>DNF</color>";
                 }
                 else
                 {
-                    nameWithDot =
+                    coloredName =
                         "<color=#" + color + ">" + p.Name + "</color>";
 
-                    text = $"{nameWithDot} — {p.Height:F1}m";
+                    text = $"{coloredName} — {p.Height:F1}m";
 
                     if (p.LastFinishedBiome == currentBiomeIndex)
                         text += " <color=#00FF00>FINISHED</color>";
@@ -583,19 +583,19 @@ namespace IxsaVel.UI
                     string pColor = ColorUtility.ToHtmlStringRGB(p.Color);
 
                     string text;
-                    string nameWithDot;
+                    string coloredName;
 
                     if (p.DNF)
                     {
-                        nameWithDot = "<color=#888888>" + p.Name + "</color>";
-                        text = $"{nameWithDot} — {p.Height:F1}m <color=#FF2222>DNF</color>";
+                        coloredName = "<color=#888888>" + p.Name + "</color>";
+                        text = $"{coloredName} — {p.Height:F1}m <color=#FF2222>DNF</color>";
                     }
                     else
                     {
-                        nameWithDot =
+                        coloredName =
                             "<color=#" + pColor + ">" + p.Name + "</color>";
 
-                        text = $"{nameWithDot} — {p.Height:F1}m";
+                        text = $"{coloredName} — {p.Height:F1}m";
 
                         if (p.LastFinishedBiome == currentBiomeIndex)
                             text += " <color=#00FF00>FINISHED</color>";
@@ -625,11 +625,11 @@ namespace IxsaVel.UI
 
                 string color = ColorUtility.ToHtmlStringRGB(p.Color);
 
-                string nameWithPoint =
+                string coloredName =
                     "<color=#" + color + ">" + p.Name + "</color>";
 
                 string text =
-                    $"{nameWithPoint} — <color=#FFD700>{points} pts</color>";
+                    $"{coloredName} — <color=#FFD700>{points} pts</color>";
 
                 AddTMPEntry(text, indent: 0);
             }
